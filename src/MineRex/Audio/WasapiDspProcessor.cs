@@ -1,0 +1,12 @@
+using Microsoft.Win32.SafeHandles;
+
+namespace MineRex.Audio
+{
+    internal enum CaptureSampleFormat
+    {
+        Pcm16,
+        Pcm24,
+        Pcm32,
+        Float32
+    }
+}
