@@ -1,4 +1,6 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Shapes;
 using MineRex.Audio;
 using MineRex.Localization;
@@ -13,7 +15,13 @@ public partial class MainWindow : Window
     private readonly AppSettings _settings;
     private readonly AudioEngine _engine;
     private readonly Forms.NotifyIcon _tray;
+    private readonly Slider[] _bandSliders = new Slider[DspProcessor.Frequencies.Length];
+    private readonly string _builtInPreset = AppSettings.GetDefault().CurrentPreset;
     private StudioMessage? _lastStatus;
+    private AudioDeviceItem? _capture;
+    private AudioDeviceItem? _render;
+    // Set while the code itself moves controls, so that their handlers do not act.
+    private bool _updating = true;
 
     public MainWindow()
     {
@@ -36,12 +44,51 @@ public partial class MainWindow : Window
         // The engine raises its events on audio and COM threads.
         _engine.OnStatusMessage += message => Dispatcher.InvokeAsync(() => ShowStatus(message));
         _engine.OnAudioLevel += (peakDb, rmsDb, clipping) => Dispatcher.InvokeAsync(() => ShowLevel(peakDb, rmsDb, clipping));
+        _engine.OnMuteChanged += muted => Dispatcher.InvokeAsync(() => ShowMute(muted));
+        _engine.OnVolumeChanged += volume => Dispatcher.InvokeAsync(() => ShowVolume(volume));
+        _engine.OnEndpointsChanged += () => Dispatcher.InvokeAsync(EndpointsChanged);
+
+        for (var band = 0; band < _bandSliders.Length; band++)
+        {
+            var index = band;
+            var frequency = DspProcessor.Frequencies[band];
+            var slider = new Slider
+            {
+                Orientation = Orientation.Vertical, Minimum = -12, Maximum = 12, Height = 140,
+                HorizontalAlignment = HorizontalAlignment.Center, Value = _settings.EqGains[band]
+            };
+            slider.ValueChanged += (_, e) => BandChanged(index, (float)e.NewValue);
+            var label = new TextBlock
+            {
+                Text = frequency >= 1000 ? $"{frequency / 1000}k" : $"{frequency}",
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            label.SetResourceReference(TextBlock.ForegroundProperty, "Secondary");
+            EqBands.Children.Add(new StackPanel { Children = { slider, label } });
+            _bandSliders[band] = slider;
+        }
+        ChkFollowB20Capture.IsChecked = _settings.FollowB20Capture;
+        ChkFollowB20Render.IsChecked = _settings.FollowB20Render;
+        ChkNoiseGate.IsChecked = _settings.NoiseGateEnabled;
+        SldGateThreshold.Value = _settings.GateThresholdDb;
+        ChkCompressor.IsChecked = _settings.CompressorEnabled;
+        ChkEqualizer.IsChecked = _settings.EqualizerEnabled;
+        ChkSidetone.IsChecked = _settings.SidetoneEnabled;
+        SldSidetoneVolume.Value = _settings.SidetoneVolume;
+        CmbTheme.ItemsSource = ThemeManager.Names;
+        CmbTheme.SelectedItem = _settings.Theme;
+        CmbLanguage.ItemsSource = StudioLanguage.Languages;
+        CmbLanguage.SelectedItem = StudioLanguage.Languages.First(language => language.Code == _settings.Language);
+        ChkMinimizeToTray.IsChecked = _settings.MinimizeToTray;
+        ChkStartInTray.IsChecked = _settings.StartInTray;
+        FillPresets(_settings.CurrentPreset);
+        _updating = false;
 
         _tray = new Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Text = Title, Visible = true };
         _tray.Click += (_, _) => ShowFromTray();
 
         _engine.WatchEndpoints();
-        _engine.Start(_settings.SelectedCaptureId, _settings.SelectedRenderId);
+        StartCapture();
     }
 
     public void PrepareStartup(bool autostart)
@@ -84,5 +131,177 @@ public partial class MainWindow : Window
         PbPeak.Value = peakDb;
         PbRms.Value = rmsDb;
         ClipLight.SetResourceReference(Shape.FillProperty, clipping ? "Danger" : "Track");
+    }
+
+    private (AudioDeviceItem? Capture, AudioDeviceItem? Render) RefreshDevices()
+    {
+        var captures = _engine.GetCaptureDevices();
+        var renders = _engine.GetRenderDevices();
+        var capture = Pick(captures, _settings.FollowB20Capture, _settings.SelectedCaptureId) ?? captures.FirstOrDefault();
+        var render = Pick(renders, _settings.FollowB20Render, _settings.SelectedRenderId);
+        _updating = true;
+        CmbCapture.ItemsSource = captures;
+        CmbCapture.SelectedItem = capture;
+        CmbRender.ItemsSource = renders;
+        CmbRender.SelectedItem = render;
+        _updating = false;
+        return (capture, render);
+    }
+
+    private static AudioDeviceItem? Pick(List<AudioDeviceItem> devices, bool followB20, string? savedId)
+        => (followB20 ? devices.FirstOrDefault(device => device.IsPellabexB20) : null)
+           ?? devices.FirstOrDefault(device => device.Id == savedId);
+
+    private void StartCapture() => StartCapture(RefreshDevices());
+
+    private void StartCapture((AudioDeviceItem? Capture, AudioDeviceItem? Render) devices)
+    {
+        (_capture, _render) = devices;
+        _engine.Start(_capture?.Id, _render?.Id);
+        BtnMute.IsEnabled = SldVolume.IsEnabled = _engine.CanControlMute;
+        ShowMute(_engine.GetMute());
+        ShowVolume(_engine.GetVolume());
+    }
+
+    private void EndpointsChanged()
+    {
+        var devices = RefreshDevices();
+        if (!_engine.IsCapturing || devices.Capture?.Id != _capture?.Id || devices.Render?.Id != _render?.Id)
+            StartCapture(devices);
+    }
+
+    private void CmbCapture_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_updating || CmbCapture.SelectedItem is not AudioDeviceItem device) return;
+        _settings.SelectedCaptureId = device.Id;
+        StartCapture();
+    }
+
+    private void CmbRender_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_updating || CmbRender.SelectedItem is not AudioDeviceItem device) return;
+        _settings.SelectedRenderId = device.Id;
+        StartCapture();
+    }
+
+    private void ChkFollowB20_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.FollowB20Capture = ChkFollowB20Capture.IsChecked == true;
+        _settings.FollowB20Render = ChkFollowB20Render.IsChecked == true;
+        StartCapture();
+    }
+
+    private void ShowMute(bool muted) => BtnMute.SetResourceReference(ContentProperty, muted ? "L.Unmute" : "L.Mute");
+
+    private void ShowVolume(float volume)
+    {
+        _updating = true;
+        SldVolume.Value = volume;
+        _updating = false;
+    }
+
+    private void BtnMute_Click(object sender, RoutedEventArgs e) => _engine.ToggleMute();
+
+    private void SldVolume_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (!_updating) _engine.SetVolume((float)e.NewValue);
+    }
+
+    private void ChkProcessing_Click(object sender, RoutedEventArgs e)
+    {
+        _engine.Dsp.NoiseGateEnabled = _settings.NoiseGateEnabled = ChkNoiseGate.IsChecked == true;
+        _engine.Dsp.CompressorEnabled = _settings.CompressorEnabled = ChkCompressor.IsChecked == true;
+        _engine.Dsp.EqualizerEnabled = _settings.EqualizerEnabled = ChkEqualizer.IsChecked == true;
+        DrawEqualizer();
+    }
+
+    private void SldGateThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        if (_updating) return;
+        _engine.Dsp.GateThresholdDb = _settings.GateThresholdDb = (float)e.NewValue;
+    }
+
+    private void BandChanged(int band, float gainDb)
+    {
+        if (_updating) return;
+        _engine.Dsp.SetEqBand(band, gainDb);
+        _settings.EqGains[band] = gainDb;
+        DrawEqualizer();
+    }
+
+    private void EqCurveArea_SizeChanged(object sender, SizeChangedEventArgs e) => DrawEqualizer();
+
+    private void DrawEqualizer()
+    {
+        var response = new double[96];
+        _engine.Dsp.ReadEqualizerResponse(response);
+        double width = EqCurveArea.ActualWidth, height = EqCurveArea.ActualHeight;
+        var points = new PointCollection(response.Length);
+        for (var i = 0; i < response.Length; i++)
+            points.Add(new Point(width * i / (response.Length - 1), height / 2 * (1 - Math.Clamp(response[i], -18, 18) / 18)));
+        EqCurve.Points = points;
+    }
+
+    private void FillPresets(string selected)
+    {
+        _updating = true;
+        CmbPreset.ItemsSource = _settings.CustomPresets.Keys.Prepend(_builtInPreset).Distinct().ToList();
+        CmbPreset.SelectedItem = selected;
+        _updating = false;
+    }
+
+    private void CmbPreset_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_updating || CmbPreset.SelectedItem is not string name) return;
+        _settings.CurrentPreset = name;
+        var gains = _settings.CustomPresets.TryGetValue(name, out var custom) ? custom : AppSettings.GetDefault().EqGains;
+        for (var band = 0; band < _bandSliders.Length; band++)
+            _bandSliders[band].Value = gains[band];
+    }
+
+    private void BtnSavePreset_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new PresetNameDialog(_settings.CurrentPreset) { Owner = this };
+        if (dialog.ShowDialog() != true) return;
+        _settings.CustomPresets[dialog.PresetName] = (float[])_settings.EqGains.Clone();
+        _settings.CurrentPreset = dialog.PresetName;
+        FillPresets(dialog.PresetName);
+    }
+
+    private void Sidetone_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_updating) return;
+        _engine.SidetoneEnabled = _settings.SidetoneEnabled = ChkSidetone.IsChecked == true;
+        _engine.SidetoneVolume = _settings.SidetoneVolume = (float)SldSidetoneVolume.Value;
+    }
+
+    private void BtnRecord_Click(object sender, RoutedEventArgs e) => _engine.StartRecordingTest();
+
+    private void BtnStop_Click(object sender, RoutedEventArgs e)
+    {
+        _engine.StopRecordingTest();
+        _engine.StopTestPlayback();
+    }
+
+    private void BtnPlay_Click(object sender, RoutedEventArgs e) => _engine.PlayTestRecording(_render?.Id);
+
+    private void CmbTheme_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_updating || CmbTheme.SelectedItem is not string theme) return;
+        _settings.Theme = ThemeManager.Apply(Application.Current.Resources, theme);
+        ThemeManager.UpdateCaption(this, _settings.Theme);
+    }
+
+    private void CmbLanguage_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_updating || CmbLanguage.SelectedItem is not StudioLanguage.Language language) return;
+        _settings.Language = StudioLanguage.Apply(Application.Current.Resources, language.Code);
+        ShowStatus(_lastStatus);
+    }
+
+    private void ChkTray_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.MinimizeToTray = ChkMinimizeToTray.IsChecked == true;
+        _settings.StartInTray = ChkStartInTray.IsChecked == true;
     }
 }
