@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using MineRex.Audio;
+using MineRex.Hardware;
 using MineRex.Localization;
 using MineRex.Models;
 using MineRex.Themes;
@@ -20,6 +21,10 @@ public partial class MainWindow : Window
     private StudioMessage? _lastStatus;
     private AudioDeviceItem? _capture;
     private AudioDeviceItem? _render;
+    private string? _b20Serial;
+    private bool _b20Effects;
+    private Task _b20Sends = Task.CompletedTask;
+    private readonly HashSet<string> _waitingB20 = [];
     // Set while the code itself moves controls, so that their handlers do not act.
     private bool _updating = true;
 
@@ -38,8 +43,6 @@ public partial class MainWindow : Window
         _engine.Dsp.CompressorEnabled = _settings.CompressorEnabled;
         for (var band = 0; band < DspProcessor.Frequencies.Length; band++)
             _engine.Dsp.SetEqBand(band, _settings.EqGains[band]);
-        _engine.SidetoneEnabled = _settings.SidetoneEnabled;
-        _engine.SidetoneVolume = _settings.SidetoneVolume;
 
         // The engine raises its events on audio and COM threads.
         _engine.OnStatusMessage += message => Dispatcher.InvokeAsync(() => ShowStatus(message));
@@ -157,10 +160,16 @@ public partial class MainWindow : Window
     private void StartCapture((AudioDeviceItem? Capture, AudioDeviceItem? Render) devices)
     {
         (_capture, _render) = devices;
+        _b20Serial = _capture is { IsPellabexB20: true } ? PellabexDeviceControls.FindSerial(_capture.Id) : null;
+        _b20Effects = _b20Serial != null && PellabexDeviceControls.HasEndpointEffects(_capture!.Id);
+        ApplySidetone();
         _engine.Start(_capture?.Id, _render?.Id);
         BtnMute.IsEnabled = SldVolume.IsEnabled = _engine.CanControlMute;
         ShowMute(_engine.GetMute());
         ShowVolume(_engine.GetVolume());
+        QueueB20("devices", _ => PellabexDeviceControls.RequestDevicesAsync);
+        SendSidetoneToB20();
+        SendEffectsToB20();
     }
 
     private void EndpointsChanged()
@@ -213,12 +222,14 @@ public partial class MainWindow : Window
         _engine.Dsp.CompressorEnabled = _settings.CompressorEnabled = ChkCompressor.IsChecked == true;
         _engine.Dsp.EqualizerEnabled = _settings.EqualizerEnabled = ChkEqualizer.IsChecked == true;
         DrawEqualizer();
+        SendEffectsToB20();
     }
 
     private void SldGateThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (_updating) return;
         _engine.Dsp.GateThresholdDb = _settings.GateThresholdDb = (float)e.NewValue;
+        SendEffectsToB20();
     }
 
     private void BandChanged(int band, float gainDb)
@@ -227,6 +238,7 @@ public partial class MainWindow : Window
         _engine.Dsp.SetEqBand(band, gainDb);
         _settings.EqGains[band] = gainDb;
         DrawEqualizer();
+        SendEffectsToB20();
     }
 
     private void EqCurveArea_SizeChanged(object sender, SizeChangedEventArgs e) => DrawEqualizer();
@@ -271,8 +283,54 @@ public partial class MainWindow : Window
     private void Sidetone_Changed(object sender, RoutedEventArgs e)
     {
         if (_updating) return;
-        _engine.SidetoneEnabled = _settings.SidetoneEnabled = ChkSidetone.IsChecked == true;
-        _engine.SidetoneVolume = _settings.SidetoneVolume = (float)SldSidetoneVolume.Value;
+        _settings.SidetoneEnabled = ChkSidetone.IsChecked == true;
+        _settings.SidetoneVolume = (float)SldSidetoneVolume.Value;
+        ApplySidetone();
+        SendSidetoneToB20();
+    }
+
+    // While a B20 is known its own sidetone serves, and the software one stays off.
+    private void ApplySidetone()
+    {
+        _engine.SidetoneEnabled = _settings.SidetoneEnabled && _b20Serial == null;
+        _engine.SidetoneVolume = _settings.SidetoneVolume;
+    }
+
+    private void SendSidetoneToB20() => QueueB20("sidetone", serial =>
+    {
+        var level = _settings.SidetoneEnabled ? (int)Math.Round(_settings.SidetoneVolume * 100) : 0;
+        return token => PellabexDeviceControls.SetSidetoneAsync(serial, level, token);
+    });
+
+    private void SendEffectsToB20() => QueueB20("effects", serial =>
+    {
+        if (!_b20Effects) return null;
+        var gate = _settings.NoiseGateEnabled ? Math.Clamp((int)Math.Round((_settings.GateThresholdDb + 60) / 60 * 100), 0, 100) : 0;
+        var equalizer = _settings.EqGains[1..10].Select(gain => _settings.EqualizerEnabled ? Math.Clamp(gain, -6d, 6d) : 0d).ToArray();
+        return token => PellabexDeviceControls.SetEffectsAsync(serial, gate, null, equalizer, token);
+    });
+
+    // B20 requests go out one at a time off the UI thread. A kind of request that is already waiting
+    // is not queued again: when its turn comes it takes the settings as they are then.
+    private void QueueB20(string kind, Func<string, Func<CancellationToken, Task>?> prepare)
+    {
+        if (_b20Serial == null || !_waitingB20.Add(kind)) return;
+        _b20Sends = _b20Sends.ContinueWith(async previous =>
+        {
+            try
+            {
+                var send = await Dispatcher.InvokeAsync(() =>
+                {
+                    _waitingB20.Remove(kind);
+                    return _b20Serial is { } serial ? prepare(serial) : null;
+                });
+                if (send != null) await send(CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                _ = Dispatcher.InvokeAsync(() => ShowStatus(new StudioMessage("B20Error", ex.Message)));
+            }
+        }, TaskScheduler.Default).Unwrap();
     }
 
     private void BtnRecord_Click(object sender, RoutedEventArgs e) => _engine.StartRecordingTest();
