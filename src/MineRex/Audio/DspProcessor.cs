@@ -13,7 +13,7 @@ namespace MineRex.Audio
         private BiQuadFilter[][] _filters = Array.Empty<BiQuadFilter[]>();
         
         public bool EqualizerEnabled { get; set; } = true;
-        public float[] GainsDb { get; } = new float[10];
+        public float[] GainsDb { get; } = new float[Frequencies.Length];
         
         public bool NoiseGateEnabled { get; set; } = true;
         public float GateThresholdDb { get; set; } = -42.0f;
@@ -105,10 +105,10 @@ namespace MineRex.Audio
                     double frequency = 20d * Math.Pow(maxFrequency / 20d, i / (double)(response.Length - 1));
                     double omega = 2d * Math.PI * frequency / _sampleRate;
                     var (sinW, cosW) = Math.SinCos(omega);
-                    var (sine, cosine) = Math.SinCos(2d * omega);
+                    var (sin2W, cos2W) = Math.SinCos(2d * omega);
                     double totalDb = 0d;
                     foreach (var filter in _filters[0])
-                        totalDb += filter.ResponseDb(cosW, sinW, cosine, sine);
+                        totalDb += filter.ResponseDb(cosW, sinW, cos2W, sin2W);
                     response[i] = totalDb;
                 }
 
